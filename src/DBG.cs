@@ -81,8 +81,11 @@ namespace DraveDor
             {
                 if (isFirstCall)
                 {
+                    Trace.AutoFlush = true;
                     isFirstCall = false;
                 }
+
+                Trace.WriteLine(string.Format("{0} {1} {2}", DateTime.Now, level, s));
             }
             catch
             {

@@ -102,6 +102,7 @@ namespace DraveDor.Tests
                 Assert.Equal(0, Run("--k"));
                 Assert.True(named.WaitForExit(5000));
                 Assert.False(other.HasExited);
+                Assert.Contains("Quit Gartelix AutoBackup processes.", File.ReadAllText(TodaysLog()));
             }
             finally
             {
@@ -164,6 +165,29 @@ namespace DraveDor.Tests
             Assert.Equal(0, Run(null));
             Assert.Equal(0, Run("--x"));
             Assert.Equal(before, tree());
+        }
+
+        [Fact]
+        public void EveryRunAppendsItsLinesToTodaysLog()
+        {
+            Run(null);
+            Run(null);
+            Assert.Equal(2, File.ReadAllLines(TodaysLog()).Count(line => line.Contains("IndexOutOfRangeException")));
+        }
+
+        [Fact]
+        public void LogsSevenDaysOldAreDeletedBeforeTheRun()
+        {
+            string old = Put(Path.Combine(LogDir, "old.log")), recent = Put(Path.Combine(LogDir, "recent.log"));
+            string notLog = Put(Path.Combine(LogDir, "old.txt"));
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-8));
+            File.SetLastWriteTime(recent, DateTime.Now.AddDays(-6));
+            File.SetLastWriteTime(notLog, DateTime.Now.AddDays(-8));
+
+            Run(null);
+            Assert.False(File.Exists(old));
+            Assert.True(File.Exists(recent));
+            Assert.True(File.Exists(notLog));
         }
     }
 }
