@@ -81,7 +81,7 @@ namespace DraveDor
                         string[] files = Directory.GetFiles(newBackupPlan, "*.xml");
                         foreach (string file in files)
                         {
-                            string[] tokens = file.Split('\\');
+                            string[] tokens = file.Split('\\', '/');
                             string fileName = tokens[tokens.Length - 1];
                             string[] file_tokens = fileName.Split('.');
                             string folderName = file_tokens[0];
@@ -152,7 +152,7 @@ namespace DraveDor
                         string[] files = Directory.GetFiles(newBackupPlan, "*.xml");
                         foreach (string file in files)
                         {
-                            string[] tokens = file.Split('\\');
+                            string[] tokens = file.Split('\\', '/');
                             string fileName = tokens[tokens.Length - 1];
                             string[] file_tokens = fileName.Split('.');
                             string folderName = file_tokens[0];

@@ -189,5 +189,55 @@ namespace DraveDor.Tests
             Assert.True(File.Exists(recent));
             Assert.True(File.Exists(notLog));
         }
+
+        [Fact]
+        public void MigrateMovesThePlansOfOlderInstalls()
+        {
+            string instances = Path.Combine(AppData, "Gartelix/AutoBackup/instances");
+            string shared = Put(Track("/usr/share/Gartelix") + "/AutoBackup/instances/Plan1/Plan1.xml");
+            string programFiles = Put(Track("/Gartelix") + "/AutoBackup/instances/Plan2.xml");
+            string programFiles2 = Put(Track("/Galvilix") + "/Gartelix/instances/Plan3.xml");
+
+            Assert.Equal(0, Run("--m"));
+            foreach (string plan in new[] { "Plan1", "Plan2", "Plan3" })
+            {
+                Assert.True(File.Exists(Path.Combine(instances, plan, plan + ".xml")), plan);
+            }
+            Assert.False(File.Exists(shared));
+            Assert.False(File.Exists(programFiles));
+            Assert.False(File.Exists(programFiles2));
+
+            // A plan already in the target is not overwritten, and its source stays.
+            Put(programFiles, "newer");
+            Assert.Equal(0, Run("--m"));
+            Assert.Equal("plan", File.ReadAllText(Path.Combine(instances, "Plan2/Plan2.xml")));
+            Assert.True(File.Exists(programFiles));
+        }
+
+        [Fact]
+        public void PremiumImportsPartnerPlansOnlyIntoAnEmptyInstancesFolder()
+        {
+            string exe = Path.Combine(Directory.CreateDirectory(Path.Combine(temp, "bin")).FullName, "DraveDor.exe");
+            File.Copy(builtExe, exe);
+            File.WriteAllText(exe + ".config", "<configuration><appSettings><add key=\"AppName\" value=\"AutoBackupPremium\" />"
+                + "<add key=\"SubDir\" value=\"\\Gartelix\\AutoBackupPremium\" /></appSettings></configuration>");
+            string instances = Path.Combine(AppData, "Gartelix/AutoBackupPremium/instances");
+            string wd = Put(Track("/usr/share/DALMEVIA") + "/DALMEVIA Anywhere Backup/instances/WD1/WD1.xml");
+            string dalvetia = Put(Track("/usr/share/Dalvetia") + "/AutoBackup/instances/DV1/DV1.xml");
+
+            Assert.Equal(0, Run("--m", exe));
+            Assert.True(File.Exists(Path.Combine(instances, "WD1/WD1.xml")));
+            Assert.True(File.Exists(dalvetia));
+            Assert.False(Directory.Exists(Path.Combine(instances, "DV1")));
+
+            // With a plan folder already in instances, neither partner's plans are imported.
+            Directory.Delete(Path.Combine(instances, "WD1"), true);
+            Directory.CreateDirectory(Path.Combine(instances, "Mine"));
+            Put(wd);
+            Assert.Equal(0, Run("--m", exe));
+            Assert.True(File.Exists(wd));
+            Assert.True(File.Exists(dalvetia));
+            Assert.Single(Directory.GetDirectories(instances));
+        }
     }
 }
