@@ -49,6 +49,12 @@ namespace DraveDor
 
                     path = ConfigurationInfo.GetAppDataSubDir();
 
+                    // Without SubDir the path is the bare AppData folder, so nothing is removed.
+                    if (string.IsNullOrEmpty(ConfigurationInfo.GetSubDir()))
+                    {
+                        throw new ConfigurationErrorsException("The SubDir setting is missing.");
+                    }
+
                     // instancesFolderPath starts empty, so this yields the SubDir folder followed
                     // by \instances.
                     instancesFolderPath = Path.Combine(instancesFolderPath, path);

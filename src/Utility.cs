@@ -528,9 +528,10 @@ namespace DraveDor
                     string backupRulesOld = oldPath + @"\BackupRules.xml";
                     string backupRulesNew = path + @"\BackupRules.xml";
 
-                    // Copy throws if the old rules file is missing or the new one already exists.
-                    // The catch then skips deleting the old instances folder.
-                    File.Copy(backupRulesOld, backupRulesNew);
+                    // Copy overwrites a rules file that an earlier step brought, as the plans were
+                    // overwritten above. It throws if the old rules file is missing, and the catch
+                    // then skips deleting the old instances folder.
+                    File.Copy(backupRulesOld, backupRulesNew, true);
                     File.Delete(backupRulesOld);
 
                     // Only the instances folder is deleted. The AutoBackupPro folder itself stays.
@@ -547,12 +548,13 @@ namespace DraveDor
 
             try
             {
-                // Removes the Program Files folder entirely. SavePlans has already moved its
-                // instances XML files out.
+                // Removes the Program Files folder entirely, unless SavePlans left plan XML files in
+                // its instances folder.
                 string appPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                 appPath += @"\Gartelix\AutoBackup";
+                string plansPath = appPath + @"\instances";
 
-                if (Directory.Exists(appPath))
+                if (Directory.Exists(appPath) && (!Directory.Exists(plansPath) || Directory.GetFiles(plansPath, "*.xml").Length == 0))
                 {
                     DirectoryInfo di = new DirectoryInfo(appPath);
                     di.Delete(true);

@@ -86,6 +86,17 @@ namespace DraveDor.Tests
             return Path.Combine(LogDir, $"DraveDor.exe.log-{now.Year}-{now.Month}-{now.Day}.log");
         }
 
+        // A copy of the exe with its own settings, as another edition ships it.
+        string ExeWith(string settings)
+        {
+            string exe = Path.Combine(Directory.CreateDirectory(Path.Combine(temp, "bin")).FullName, "DraveDor.exe");
+            File.Copy(builtExe, exe);
+            File.WriteAllText(exe + ".config", "<configuration><appSettings>" + settings + "</appSettings></configuration>");
+            return exe;
+        }
+
+        const string Premium = "<add key=\"AppName\" value=\"AutoBackupPremium\" /><add key=\"SubDir\" value=\"\\Gartelix\\AutoBackupPremium\" />";
+
         Process Sleep(string name)
         {
             string copy = Path.Combine(temp, name);
@@ -132,6 +143,11 @@ namespace DraveDor.Tests
             Assert.Equal(0, Run("--r", configHome: xpAppData));
             Assert.False(Directory.Exists(Path.Combine(mine, "Gartelix/AutoBackup")));
             Assert.True(Directory.Exists(Path.Combine(mine, "Gartelix/AutoSync")));
+
+            // Without the SubDir setting, nothing is removed.
+            string userFile = Put(Path.Combine(AppData, "Other/user.txt"));
+            Assert.Equal(0, Run("--r", ExeWith("<add key=\"AppName\" value=\"AutoBackup\" />")));
+            Assert.True(File.Exists(userFile));
         }
 
         [Fact]
@@ -217,10 +233,7 @@ namespace DraveDor.Tests
         [Fact]
         public void PremiumImportsPartnerPlansOnlyIntoAnEmptyInstancesFolder()
         {
-            string exe = Path.Combine(Directory.CreateDirectory(Path.Combine(temp, "bin")).FullName, "DraveDor.exe");
-            File.Copy(builtExe, exe);
-            File.WriteAllText(exe + ".config", "<configuration><appSettings><add key=\"AppName\" value=\"AutoBackupPremium\" />"
-                + "<add key=\"SubDir\" value=\"\\Gartelix\\AutoBackupPremium\" /></appSettings></configuration>");
+            string exe = ExeWith(Premium);
             string instances = Path.Combine(AppData, "Gartelix/AutoBackupPremium/instances");
             string wd = Put(Track("/usr/share/DALMEVIA") + "/DALMEVIA Anywhere Backup/instances/WD1/WD1.xml");
             string dalvetia = Put(Track("/usr/share/Dalvetia") + "/AutoBackup/instances/DV1/DV1.xml");
@@ -238,6 +251,25 @@ namespace DraveDor.Tests
             Assert.True(File.Exists(wd));
             Assert.True(File.Exists(dalvetia));
             Assert.Single(Directory.GetDirectories(instances));
+        }
+
+        [Fact]
+        public void PremiumMovesProPlansOverOlderRulesAndKeepsUnmovedProgramFilesPlans()
+        {
+            string instances = Path.Combine(AppData, "Gartelix/AutoBackupPremium/instances");
+            string rules = Put(Path.Combine(AppData, "Gartelix/AutoBackupPremium/BackupRules.xml"), "rules");
+            Put(Path.Combine(instances, "Plan1/Plan1.xml"));
+            string programFiles = Put(Track("/Gartelix") + "/AutoBackup/instances/Plan1.xml", "older");
+            string pro = Track("/usr/share/Gartelix") + "/AutoBackupPro";
+            Put(pro + "/BackupRules.xml", "pro rules");
+            Put(pro + "/instances/Pro1/Pro1.xml");
+
+            Assert.Equal(0, Run("--m", ExeWith(Premium)));
+            // A plan that could not move stays in Program Files.
+            Assert.True(File.Exists(programFiles));
+            Assert.True(File.Exists(Path.Combine(instances, "Pro1/Pro1.xml")));
+            Assert.False(Directory.Exists(pro + "/instances"));
+            Assert.Equal("pro rules", File.ReadAllText(rules));
         }
     }
 }
