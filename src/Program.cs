@@ -30,8 +30,8 @@ namespace DraveDor
             {
                 if (args[0] == "--k")
                 {
-                    string appName = ConfigurationManager.AppSettings["ProcessName"];
-                    Process[] p = Process.GetProcessesByName(appName);
+                    string processName = ConfigurationManager.AppSettings["ProcessName"];
+                    Process[] p = Process.GetProcessesByName(processName);
                     foreach (Process proc in p)
                     {
                         proc.Kill();
@@ -147,7 +147,6 @@ namespace DraveDor
         private static void RemoveStandardAccountPlans()
         {
             bool vista = false;
-            string backupApp = @"instances";
             string rootPath = string.Empty;
             string appDataPath = string.Empty;
             string appPath = string.Empty;
@@ -220,7 +219,7 @@ namespace DraveDor
             {
                 appPath = appPath.Remove(0, 1);
             }
-            DBG.INFO("Program::RemoveStandardAccountPlan() - application path to search for is: " + appPath);
+            DBG.INFO("Program::RemoveStandardAccountPlans() - application path to search for is: " + appPath);
 
             // With no root or no SubDir, nothing is removed. GetDirectories is outside any try, so
             // its failure reaches the catch in Main.
@@ -232,19 +231,19 @@ namespace DraveDor
                     if (account != null && !account.Equals(""))
                     {
                         accountPath = string.Format(@"{0}\{1}\{2}", account, appDataPath, appPath);
-                        string msdbPath = string.Format(@"{0}\{1}\{2}\{3}", account, appDataPath, appPath, backupApp);
+                        string instancesPath = string.Format(@"{0}\{1}\{2}\{3}", account, appDataPath, appPath, instancesFolder);
 
                         // Each account is handled separately. A failure is logged and the loop
                         // moves on to the next one.
                         try
                         {
-                            DBG.INFO("Program::RemoveStandardAccountPlans() - Checking if the following path exists: " + msdbPath);
-                            if (Directory.Exists(msdbPath))
+                            DBG.INFO("Program::RemoveStandardAccountPlans() - Checking if the following path exists: " + instancesPath);
+                            if (Directory.Exists(instancesPath))
                             {
-                                DirectoryInfo di = new DirectoryInfo(msdbPath);
+                                DirectoryInfo di = new DirectoryInfo(instancesPath);
                                 di.Delete(true);
 
-                                DBG.INFO("Program::RemoveStandardAccountPlans() - Removed plans from account path: " + msdbPath);
+                                DBG.INFO("Program::RemoveStandardAccountPlans() - Removed plans from account path: " + instancesPath);
                             }
                         }
                         catch (Exception e)
