@@ -66,10 +66,10 @@ namespace DraveDor
         }
 
         public static void VERBOSE(
-            string cruft
+            string verbose
         )
         {
-            Emit(TraceLevel.Verbose, cruft);
+            Emit(TraceLevel.Verbose, verbose);
         }
 
         private static void Emit(
@@ -105,10 +105,10 @@ namespace DraveDor
                 foreach (string log in logs)
                 {
                     DateTime dt = File.GetLastWriteTime(log);
-                    DateTime dsevent = dt.Add( TimeSpan.FromDays( 7 ) );
+                    DateTime expiry = dt.Add( TimeSpan.FromDays( 7 ) );
                     // A log is deleted once seven days have passed since its last write. CompareTo
                     // below 1 covers equal as well as earlier times.
-                    if (dsevent.CompareTo( DateTime.Now ) < 1)
+                    if (expiry.CompareTo( DateTime.Now ) < 1)
                     {
                         File.Delete(log);
                     }
