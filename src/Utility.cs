@@ -49,8 +49,8 @@ namespace DraveDor
 
                 string path = ConfigurationInfo.GetAppDataSubDir();
 
-                string newBackupPlan = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                newBackupPlan = newBackupPlan + appPath + @"\instances";
+                string oldBackupPlan = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                oldBackupPlan = oldBackupPlan + appPath + @"\instances";
 
                 string backupPlan = path + @"\instances";
 
@@ -71,14 +71,14 @@ namespace DraveDor
                     DBG.ERROR(e.ToString());
                 }
 
-                if (Directory.Exists(newBackupPlan))
+                if (Directory.Exists(oldBackupPlan))
                 {
                     try
                     {
                         // Each plan XML goes into its own folder named by the text before the
                         // first dot. "Plan1.xml" becomes instances\Plan1\Plan1.xml, and "a.b.xml"
                         // lands in folder "a".
-                        string[] files = Directory.GetFiles(newBackupPlan, "*.xml");
+                        string[] files = Directory.GetFiles(oldBackupPlan, "*.xml");
                         foreach (string file in files)
                         {
                             string[] tokens = file.Split('\\', '/');
@@ -86,7 +86,7 @@ namespace DraveDor
                             string[] file_tokens = fileName.Split('.');
                             string folderName = file_tokens[0];
                             string target = backupPlan + "\\" + folderName;
-                            string path1 = target + "\\" + fileName;
+                            string targetFile = target + "\\" + fileName;
 
                             if (!Directory.Exists(target))
                             {
@@ -98,7 +98,7 @@ namespace DraveDor
                             // Copy without overwrite throws if the plan already exists there. The
                             // catch then skips the remaining files. A source file is deleted only
                             // after its copy succeeds.
-                            File.Copy(file, path1);
+                            File.Copy(file, targetFile);
                             File.Delete(file);
                         }
                     }
@@ -109,19 +109,19 @@ namespace DraveDor
 
                     try
                     {
-                        string path1 = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                        string oldRules = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                         // The same rules file is checked again below. Whichever branch runs first
                         // moves it and removes the whole Galvilix folder, so the second finds
                         // nothing.
-                        path1 += @"\Galvilix\Gartelix\BackupRules.xml";
+                        oldRules += @"\Galvilix\Gartelix\BackupRules.xml";
 
-                        if (File.Exists(path1))
+                        if (File.Exists(oldRules))
                         {
                             string backupRules = path + @"\BackupRules.xml";
                             // This throws when BackupRules.xml already exists in the new folder,
                             // leaving the old file and the Galvilix folder in place.
-                            File.Copy(path1, backupRules);
-                            File.Delete(path1);
+                            File.Copy(oldRules, backupRules);
+                            File.Delete(oldRules);
 
                             string dirString = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                             dirString += @"\Galvilix";
@@ -142,14 +142,14 @@ namespace DraveDor
                 }
 
                 // This second Program Files location is handled the same way as the first.
-                newBackupPlan = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                newBackupPlan = newBackupPlan + @"\Galvilix\Gartelix\instances";
+                oldBackupPlan = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                oldBackupPlan = oldBackupPlan + @"\Galvilix\Gartelix\instances";
 
-                if (Directory.Exists(newBackupPlan))
+                if (Directory.Exists(oldBackupPlan))
                 {
                     try
                     {
-                        string[] files = Directory.GetFiles(newBackupPlan, "*.xml");
+                        string[] files = Directory.GetFiles(oldBackupPlan, "*.xml");
                         foreach (string file in files)
                         {
                             string[] tokens = file.Split('\\', '/');
@@ -157,14 +157,14 @@ namespace DraveDor
                             string[] file_tokens = fileName.Split('.');
                             string folderName = file_tokens[0];
                             string target = backupPlan + "\\" + folderName;
-                            string path1 = target + "\\" + fileName;
+                            string targetFile = target + "\\" + fileName;
 
                             if (!Directory.Exists(target))
                             {
                                 Directory.CreateDirectory(target);
                             }
 
-                            File.Copy(file, path1);
+                            File.Copy(file, targetFile);
                             File.Delete(file);
                         }
                     }
@@ -175,14 +175,14 @@ namespace DraveDor
 
                     try
                     {
-                        string path1 = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                        path1 += @"\Galvilix\Gartelix\BackupRules.xml";
+                        string oldRules = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                        oldRules += @"\Galvilix\Gartelix\BackupRules.xml";
 
-                        if (File.Exists(path1))
+                        if (File.Exists(oldRules))
                         {
                             string backupRules = path + @"\BackupRules.xml";
-                            File.Copy(path1, backupRules);
-                            File.Delete(path1);
+                            File.Copy(oldRules, backupRules);
+                            File.Delete(oldRules);
 
                             string dirString = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                             dirString += @"\Galvilix";
