@@ -222,7 +222,7 @@ namespace DraveDor
                 try
                 {
                     string localPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                    string oldPath2 = localPath + @"\DALMEVIA";
+                    string parentPath = localPath + @"\DALMEVIA";
                     localPath += appPath;
 
                     if (Directory.Exists(localPath))
@@ -231,11 +231,11 @@ namespace DraveDor
                         DirectoryInfo di = new DirectoryInfo(localPath);
                         di.Delete(true);
 
-                        DirectoryInfo subDi = new DirectoryInfo(oldPath2);
+                        DirectoryInfo parentDi = new DirectoryInfo(parentPath);
                         // Delete without recursion removes the DALMEVIA parent only when it is
                         // empty. Otherwise it throws after the data has moved, and the success
                         // line is not logged.
-                        subDi.Delete();
+                        parentDi.Delete();
 
                         DBG.INFO("update from DALMEVIA Anywhere Backup 3.0");
                     }
@@ -248,7 +248,7 @@ namespace DraveDor
                 try
                 {
                     string sharedPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                    string oldPath2 = sharedPath + @"\DALMEVIA";
+                    string parentPath = sharedPath + @"\DALMEVIA";
                     sharedPath += appPath;
 
                     if (Directory.Exists(sharedPath))
@@ -257,8 +257,8 @@ namespace DraveDor
                         DirectoryInfo di = new DirectoryInfo(sharedPath);
                         di.Delete(true);
 
-                        DirectoryInfo subDi = new DirectoryInfo(oldPath2);
-                        subDi.Delete();
+                        DirectoryInfo parentDi = new DirectoryInfo(parentPath);
+                        parentDi.Delete();
 
                         DBG.INFO("update from DALMEVIA Anywhere Backup 2.5");
                     }
@@ -288,7 +288,7 @@ namespace DraveDor
                 try
                 {
                     string sharedPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                    string oldPath2 = sharedPath + @"\DALMEVIA";
+                    string parentPath = sharedPath + @"\DALMEVIA";
                     sharedPath += appPath;
 
                     if (Directory.Exists(sharedPath))
@@ -297,8 +297,8 @@ namespace DraveDor
                         DirectoryInfo di = new DirectoryInfo(sharedPath);
                         di.Delete(true);
 
-                        DirectoryInfo subDi = new DirectoryInfo(oldPath2);
-                        subDi.Delete();
+                        DirectoryInfo parentDi = new DirectoryInfo(parentPath);
+                        parentDi.Delete();
 
                         DBG.INFO("update from DALMEVIA Anywhere Backup 2.5");
                     }
@@ -327,7 +327,7 @@ namespace DraveDor
                 try
                 {
                     string oldPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                    string oldPath2 = oldPath + @"\Dalvetia";
+                    string parentPath = oldPath + @"\Dalvetia";
                     oldPath += appPath;
 
                     if (Directory.Exists(oldPath))
@@ -336,8 +336,8 @@ namespace DraveDor
                         DirectoryInfo di = new DirectoryInfo(oldPath);
                         di.Delete(true);
 
-                        DirectoryInfo subDi = new DirectoryInfo(oldPath2);
-                        subDi.Delete();
+                        DirectoryInfo parentDi = new DirectoryInfo(parentPath);
+                        parentDi.Delete();
 
                         DBG.INFO("update from Dalvetia AutoBackup 2.5");
                     }
@@ -365,7 +365,7 @@ namespace DraveDor
                 try
                 {
                     string oldPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                    string oldPath2 = oldPath + @"\DALMEVIA";
+                    string parentPath = oldPath + @"\DALMEVIA";
                     oldPath += appPath;
 
                     if (Directory.Exists(oldPath))
@@ -373,8 +373,8 @@ namespace DraveDor
                         DirectoryInfo di = new DirectoryInfo(oldPath);
                         di.Delete(true);
 
-                        DirectoryInfo subDi = new DirectoryInfo(oldPath2);
-                        subDi.Delete();
+                        DirectoryInfo parentDi = new DirectoryInfo(parentPath);
+                        parentDi.Delete();
 
                         DBG.INFO("update from DALMEVIA Anywhere Backup 3.0");
                     }
@@ -387,7 +387,7 @@ namespace DraveDor
                 try
                 {
                     string oldPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                    string oldPath2 = oldPath + @"\DALMEVIA";
+                    string parentPath = oldPath + @"\DALMEVIA";
                     oldPath += appPath;
 
                     if (Directory.Exists(oldPath))
@@ -395,8 +395,8 @@ namespace DraveDor
                         DirectoryInfo di = new DirectoryInfo(oldPath);
                         di.Delete(true);
 
-                        DirectoryInfo subDi = new DirectoryInfo(oldPath2);
-                        subDi.Delete();
+                        DirectoryInfo parentDi = new DirectoryInfo(parentPath);
+                        parentDi.Delete();
 
                         DBG.INFO("update from DALMEVIA Anywhere Backup 2.5");
                     }
@@ -423,7 +423,7 @@ namespace DraveDor
                 try
                 {
                     string oldPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                    string oldPath2 = oldPath + @"\Dalvetia";
+                    string parentPath = oldPath + @"\Dalvetia";
                     oldPath += appPath;
 
                     if (Directory.Exists(oldPath))
@@ -431,8 +431,8 @@ namespace DraveDor
                         DirectoryInfo di = new DirectoryInfo(oldPath);
                         di.Delete(true);
 
-                        DirectoryInfo subDi = new DirectoryInfo(oldPath2);
-                        subDi.Delete();
+                        DirectoryInfo parentDi = new DirectoryInfo(parentPath);
+                        parentDi.Delete();
 
                         DBG.INFO("update from Dalvetia AutoBackup 2.5");
                     }
