@@ -487,15 +487,15 @@ namespace DraveDor
                     Directory.CreateDirectory(backupPath);
                 }
 
-                string[] files = Directory.GetDirectories(path + @"\instances");
+                string[] planFolders = Directory.GetDirectories(backupPath);
                 // DALMEVIA plans are imported only when no plan folder exists yet. Dalvetia plans
                 // are imported only when DALMEVIA brought none either.
-                if (files.Length == 0)
+                if (planFolders.Length == 0)
                 {
                     SaveWDPlans();
-                    files = Directory.GetDirectories(path + @"\instances");
+                    planFolders = Directory.GetDirectories(backupPath);
 
-                    if (files.Length == 0)
+                    if (planFolders.Length == 0)
                     {
                         SaveDalvetiaPlans();
                     }
@@ -510,7 +510,7 @@ namespace DraveDor
             {
                 string appPath = @"\Gartelix\AutoBackupPro";
                 string oldPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string oldPath2 = oldPath + @"\Gartelix\AutoBackupPro\instances";
+                string oldInstancesPath = oldPath + @"\Gartelix\AutoBackupPro\instances";
 
                 string backupPath = path + @"\instances";
 
@@ -523,7 +523,7 @@ namespace DraveDor
 
                 if (Directory.Exists(oldPath))
                 {
-                    copyDirectory(oldPath2, backupPath);
+                    copyDirectory(oldInstancesPath, backupPath);
 
                     string backupRulesOld = oldPath + @"\BackupRules.xml";
                     string backupRulesNew = path + @"\BackupRules.xml";
@@ -535,7 +535,7 @@ namespace DraveDor
                     File.Delete(backupRulesOld);
 
                     // Only the instances folder is deleted. The AutoBackupPro folder itself stays.
-                    DirectoryInfo di = new DirectoryInfo(oldPath2);
+                    DirectoryInfo di = new DirectoryInfo(oldInstancesPath);
                     di.Delete(true);
 
                     DBG.INFO("update from Gartelix AutoBackup Premium 2.5");
